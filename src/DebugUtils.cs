@@ -23,9 +23,11 @@ namespace soldavex.ValheimMods {
 
             var props = typ.GetProperties(bindFlags);
             foreach (var prop in props) {
-                // A property getter that throws is not caught here and stops the dump of the
-                // remaining members.
-                Debug.Log(String.Format("{0}.{1} = {2}", typ.Name, prop.Name, prop.GetValue(o)));
+                try {
+                    Debug.Log(String.Format("{0}.{1} = {2}", typ.Name, prop.Name, prop.GetValue(o)));
+                } catch (Exception) {
+                    Debug.Log("Exception accessing " + typ.Name + "." + prop.Name);
+                }
             }
 
             var fields = typ.GetFields(bindFlags);

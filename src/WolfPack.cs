@@ -294,7 +294,7 @@ namespace soldavex.ValheimMods
 
         private void OnDestroy()
         {
-            harmony.UnpatchSelf();
+            harmony.UnpatchAll(harmony.Id);
         }
 
         [HarmonyPatch(typeof(ZNet), "OnNewConnection")]
@@ -337,7 +337,7 @@ namespace soldavex.ValheimMods
         {
             private static void Prefix(Player __instance)
             {
-                if (__instance == Player.m_localPlayer)
+                if (__instance == Player.m_localPlayer && OkToKey(__instance))
                 {
                     if (!useMouseWheel.Value)
                     {
