@@ -58,7 +58,11 @@ namespace BepInEx {
         public static List<BaseUnityPlugin> LoadPlugins(Assembly assembly) {
             return assembly.GetTypes()
                 .Where(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && t.GetCustomAttribute<BepInPlugin>() != null)
-                .Select(t => (BaseUnityPlugin)new GameObject(t.FullName).AddComponent(t))
+                .Select(t => {
+                    BepInPlugin meta = t.GetCustomAttribute<BepInPlugin>();
+                    Debug.Log("Loading [" + meta.Name + " " + meta.Version + "]");
+                    return (BaseUnityPlugin)new GameObject(t.FullName).AddComponent(t);
+                })
                 .ToList();
         }
     }

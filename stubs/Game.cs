@@ -104,13 +104,17 @@ public class TextViewer : MonoBehaviour {
 
 public class GameCamera : MonoBehaviour {
     public float m_zoomSens = 10f;
+    private float m_shownZoomSens = 10f;
 
     public static bool InFreeFly() => false;
 
     private void LateUpdate() => UpdateCamera(0.02f);
 
+    /// <summary>The game zooms with the mouse wheel at m_zoomSens; the stand-in reports when that changes.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void UpdateCamera(float dt) { }
+    private void UpdateCamera(float dt) {
+        if (m_zoomSens != m_shownZoomSens) System.Console.WriteLine("Camera zoom sensitivity " + (m_shownZoomSens = m_zoomSens));
+    }
 }
 
 public class Minimap { public static bool IsOpen() => false; }
