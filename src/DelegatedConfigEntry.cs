@@ -145,10 +145,9 @@ namespace soldavex.ValheimMods {
                 Log.Error("Keyboard read attempted on non-KeyboardShortcut config.");
                 return false;
             }
-            // Every modifier and the main key must be released in the same frame, so releasing
-            // them one after another never returns true.
+            // Modifiers need only be held; just the main key must go up this frame.
             foreach (KeyCode k in kb.Modifiers) {
-                if (!Input.GetKeyUp(k)) return false;
+                if (!Input.GetKey(k)) return false;
             }
             if (!Input.GetKeyUp(kb.MainKey)) return false;
             return true;

@@ -83,7 +83,7 @@ namespace soldavex.ValheimMods {
         /// </summary>
         public static void RPC_ClientConfigReceiver(ZRpc zrpc, ZPackage package) {
             if (!IsSetup) {
-                Log.Error(NOT_CONFIGURED);
+                Logging.GetLogger().Error(NOT_CONFIGURED);
                 return;
             }
 
@@ -129,7 +129,7 @@ namespace soldavex.ValheimMods {
 
         internal static void SendConfigToClient(ZNetPeer peer) {
             if (!IsSetup) {
-                Log.Error(NOT_CONFIGURED);
+                Logging.GetLogger().Error(NOT_CONFIGURED);
                 return;
             }
 
@@ -146,7 +146,7 @@ namespace soldavex.ValheimMods {
         public void SendConfigToAllClients(object o, SettingChangedEventArgs e) {
             // This request may come before the server is set up.
             if (!IsSetup) {
-                Log.Error(NOT_CONFIGURED);
+                Logging.GetLogger().Error(NOT_CONFIGURED);
                 return;
             }
             

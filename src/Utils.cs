@@ -187,9 +187,8 @@ namespace soldavex.ValheimMods {
             }
             FieldInfo[] fields = ogt.GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static);
             foreach (var field in fields) {
-                field.SetValue(boxedCopy, field.GetValue(original));
+                field.SetValue(copy, field.GetValue(original));
             }
-            copy = boxedCopy;
             return true;
         }
 

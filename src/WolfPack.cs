@@ -279,9 +279,9 @@ namespace soldavex.ValheimMods
             string[] strings = trainable.ToLower().Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
             foreach (string s in strings)
                 trainables.Add(s.Trim());
-            // Indexes the first entry, so an empty or all-comma TrainableCreatures value throws
-            // here. The list must hold at least one name for both this and the key handlers.
-            creatureMessage = WolfUtils.Pluralizer(trainables[0]);
+            // A new list starts at its first entry; an empty one keeps the last message.
+            currentCreatureIndex = 0;
+            if (trainables.Count > 0) creatureMessage = WolfUtils.Pluralizer(trainables[0]);
         }
 
         private void Awake()
@@ -476,9 +476,8 @@ namespace soldavex.ValheimMods
                     if (lowerText.StartsWith(modCommand))
                     {
                         // Skips the command name plus one separator character, so "wolfpack
-                        // loglevel=4" yields "loglevel=4". Input that is exactly "wolfpack" makes
-                        // Substring throw.
-                        string cmd = lowerText.Substring(modCommand.Length + 1).Trim();
+                        // loglevel=4" yields "loglevel=4"; "wolfpack" alone yields nothing.
+                        string cmd = lowerText.Length > modCommand.Length ? lowerText.Substring(modCommand.Length + 1).Trim() : "";
                         Log.Info("Configuration command: " + cmd);
                         if (cmd.Equals("config"))
                         {
@@ -682,8 +681,8 @@ namespace soldavex.ValheimMods
                     {
                         Log.Debug("Commanding creature to follow " + aPlayer.GetPlayerName());
                         tameable.Command(aPlayer,false);
-                        // A following creature gets StrictObedience as its wander range; 0 keeps
-                        // it from wandering at all.
+                        // The creature gets StrictObedience as its wander range for when it
+                        // stays; 0 keeps it from wandering at all.
                         monsterAI.m_randomMoveRange = strictObedience.Value;
                     }
                     else
@@ -705,6 +704,7 @@ namespace soldavex.ValheimMods
                         monsterAI.m_randomMoveInterval = ((float)rand.NextDouble()) * r + 3;
                         monsterAI.ResetRandomMovement();
                         monsterAI.m_randomMoveInterval = r;
+                        monsterAI.m_randomMoveRange = strictObedience.Value;
                         // Command is sent after the random-movement reset so the creature stops
                         // following with the new timing already in place.
                         tameable.Command(aPlayer,false);

@@ -61,6 +61,12 @@ namespace WolfPack.Tests {
             Utils.SetTranslator(7, "Howling");
             Assert.Equal("Howling", Utils.GetTranslated(7));
             Assert.Equal((1, 150, 50), (Utils.Guardrails(-3, 1, 150), Utils.Guardrails(200, 1, 150), Utils.Guardrails(50, 1, 150)));
+
+            MonsterAI ai = (MonsterAI)near.gameObject.GetComponent(typeof(MonsterAI));
+            ai.m_randomMoveRange = 7;
+            GameObject copy = new GameObject("Copy");
+            Assert.True(Utils.CopyComponentToGameObject(ai, ref copy));
+            Assert.Equal(7f, ((MonsterAI)copy.GetComponent(typeof(MonsterAI))).m_randomMoveRange);
         }
     }
 }

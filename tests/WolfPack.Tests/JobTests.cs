@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using HarmonyLib;
 using soldavex.ValheimMods;
 using UnityEngine;
@@ -161,6 +162,12 @@ namespace WolfPack.Tests {
             Assert.Contains("to peer 2: [General, DetectionRange, 80,", printed);
             Assert.Contains("to peer 3: [General, DetectionRange, 80,", printed);
             Assert.Equal(peer, Utils.GetPeerByRPC(peer.m_rpc));
+
+            // A change before ServerConfiguration.Setup has run, as in a fresh process, is refused.
+            ServerConfiguration.IsSetup = false;
+            typeof(ServerConfiguration).GetField("Log", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            Type("wolfpack detectionrange=70");
+            Assert.Contains("ServerConfiguration not initialized", Printed());
         }
     }
 
