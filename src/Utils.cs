@@ -176,15 +176,6 @@ namespace soldavex.ValheimMods {
                 return false;
             }
 
-            Component boxedCopy = (Component)Activator.CreateInstance(ogt);
-            if (boxedCopy == null) {
-                log.Debug("Destination component is null");
-                return false;
-            }
-            if (boxedCopy == null) {
-                log.Debug("Boxed component is null");
-                return false;
-            }
             FieldInfo[] fields = ogt.GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static);
             foreach (var field in fields) {
                 field.SetValue(copy, field.GetValue(original));
