@@ -20,9 +20,9 @@ namespace soldavex.ValheimMods {
         public string Matching { get; private set; }
         public string Name { get; private set; }
         public string HoverName { get; private set; }
-        public string PrefixName { get; private set; }
-        private string mPrefix = "$enemy_";
-        private string pSuffix = "(clone)";
+        public string PrefabName { get; private set; }
+        private string namePrefix = "$enemy_";
+        private string prefabSuffix = "(clone)";
 
         /// <summary>
         /// Type 1 is exact, 2 ends with, 3 anything, 4 starts with, 5 contains. "*wolf*" gives type
@@ -59,27 +59,27 @@ namespace soldavex.ValheimMods {
             // Pre-process name instances.
             Name = aCharacter.m_name.ToLower();
             HoverName = aCharacter.GetHoverName().ToLower();
-            PrefixName = aCharacter.gameObject.name.ToLower();
-            if (Name.StartsWith(mPrefix)) Name = Name.Substring(mPrefix.Length);
-            if (PrefixName.EndsWith(pSuffix)) PrefixName = PrefixName.Substring(0, (PrefixName.Length - pSuffix.Length));
+            PrefabName = aCharacter.gameObject.name.ToLower();
+            if (Name.StartsWith(namePrefix)) Name = Name.Substring(namePrefix.Length);
+            if (PrefabName.EndsWith(prefabSuffix)) PrefabName = PrefabName.Substring(0, (PrefabName.Length - prefabSuffix.Length));
 
-            List<String> nameList = new List<String>() { Name, HoverName, PrefixName };
-            bool unkillable = false;
+            List<String> nameList = new List<String>() { Name, HoverName, PrefabName };
+            bool isMatch = false;
             switch (MatchType) {
                 case 1:
-                    unkillable = nameList.Exists(n => n.Equals(Matching)); break;
+                    isMatch = nameList.Exists(n => n.Equals(Matching)); break;
                 case 2:
-                    unkillable = nameList.Exists(n => n.EndsWith(Matching)); break;
+                    isMatch = nameList.Exists(n => n.EndsWith(Matching)); break;
                 case 3:
-                    unkillable = true; break;
+                    isMatch = true; break;
                 case 4:
-                    unkillable = nameList.Exists(n => n.StartsWith(Matching)); break;
+                    isMatch = nameList.Exists(n => n.StartsWith(Matching)); break;
                 case 5:
-                    unkillable = nameList.Exists(n => n.Contains(Matching)); break;
+                    isMatch = nameList.Exists(n => n.Contains(Matching)); break;
                 default:
-                    unkillable = false; break;
+                    isMatch = false; break;
             }
-            return unkillable;
+            return isMatch;
         }
     }
 }

@@ -616,7 +616,7 @@ namespace soldavex.ValheimMods
                 if (!(c.IsPlayer()))
                 {
                     bool isInterested = m.Match(c);
-                    if (logCreatures.Value) Log.Info(String.Format("Found {0} Named {1} Prefab {2}. Matching {3} (match type {4}): {5}", m.Name, m.HoverName, m.PrefixName, m.Matching, m.MatchType, isInterested));
+                    if (logCreatures.Value) Log.Info(String.Format("Found {0} Named {1} Prefab {2}. Matching {3} (match type {4}): {5}", m.Name, m.HoverName, m.PrefabName, m.Matching, m.MatchType, isInterested));
                     // GetLevel counts a no-star creature as 1, so MinimumCreatureLevel 0 needs
                     // level 1 or more, and a setting of 2 needs level 3, a two-star creature.
                     if (isInterested && c.GetLevel() >= minimumCreatureLevel.Value + 1 && c.IsTamed())
