@@ -212,12 +212,12 @@ namespace soldavex.ValheimMods
 
         private void ConfigureMod()
         {
-            Log = Logging.GetLogger(3, Mod);
+            Log = Logging.GetLogger(Logging.INFO, Mod);
             ServerConfiguration.Instance.Setup(Config, this);
 
             debugLevel = new DelegatedConfigEntry<int>(new Action<object, EventArgs>(ChangeLog), false);
-            debugLevel.ConfigEntry = Config.Bind("Utility", "LogLevel", 3, new ConfigDescription(
-            "Controls the level of information contained in the log", new AcceptableValueRange<int>(1, 5)));
+            debugLevel.ConfigEntry = Config.Bind("Utility", "LogLevel", Logging.INFO, new ConfigDescription(
+            "Controls the level of information contained in the log", new AcceptableValueRange<int>(Logging.ERROR, Logging.TRACE)));
             Log.LogLevel = debugLevel.Value;
 
             detectionRange = new DelegatedConfigEntry<int>(true);
@@ -302,7 +302,7 @@ namespace soldavex.ValheimMods
         {
             static void Postfix(ZNetPeer peer, ZNet __instance)
             {
-                if (Log.LogLevel >= 4)
+                if (Log.LogLevel >= Logging.DEBUG)
                 {
                     Log.Debug("OnNewConnection_Patch");
                 }
@@ -438,7 +438,7 @@ namespace soldavex.ValheimMods
                         try
                         {
                             var player = __instance;
-                            if (Log.LogLevel >= 4)
+                            if (Log.LogLevel >= Logging.DEBUG)
                             {
                                 Log.Debug("Player_Update_Patch.Prefix");
                                 Log.Trace(String.Format("Keypress Player ID {0} Name {1} ZDOID {2}", player.GetPlayerID(), player.GetPlayerName(), player.GetZDOID()));
@@ -539,7 +539,7 @@ namespace soldavex.ValheimMods
                                         break;
                                     case "loglevel":
                                         if (Int32.TryParse(configValue, out int u))
-                                            debugLevel.Value = Utils.Guardrails(u,1, 5);
+                                            debugLevel.Value = Utils.Guardrails(u, Logging.ERROR, Logging.TRACE);
                                         break;
                                     default:
                                         break;
@@ -563,7 +563,7 @@ namespace soldavex.ValheimMods
 
             try
             {
-                if (Log.LogLevel >= 4)
+                if (Log.LogLevel >= Logging.DEBUG)
                 {
                     Log.Debug("RPC_WolfCall");
                     Log.Trace(String.Format("Peer {0} sent WolfCall from ZDOID {1}", sender, zPlayer));
