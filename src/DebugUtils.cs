@@ -49,7 +49,6 @@ namespace soldavex.ValheimMods {
             Debug.Log(o.ToString() + " Type " + typ.Name);
             var methods = typ.GetMethods(bindFlags);
             foreach (MethodInfo method in methods) {
-                ParameterInfo[] p = method.GetParameters();
                 var paramPrint = string.Join(", ", method.GetParameters().Select(x => x.ParameterType?.ToString() + " " + x.Name).ToArray());
                 Debug.Log(String.Format("{0} {1} ({2})", method.ReturnType, method.Name, paramPrint));
             }

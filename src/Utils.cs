@@ -121,8 +121,7 @@ namespace soldavex.ValheimMods {
         public static List<GameObject> GetGameObjectsOfTypeInRange(Type t, Vector3 point, float radius) {
             // The distance check is strict: an object exactly at radius is excluded. The type must
             // be a Component type for the cast in GetGameObjectsOfType.
-            var list = GetGameObjectsOfType(t).Where(x => Vector3.Distance(x.transform.position, point) < radius).ToList<GameObject>();
-            return list;
+            return GetGameObjectsOfType(t).Where(x => Vector3.Distance(x.transform.position, point) < radius).ToList();
         }
 
         /// <summary>
@@ -187,10 +186,8 @@ namespace soldavex.ValheimMods {
             var log = Logging.GetLogger();
             Type ogt = original.GetType();
             Type tgt = target.GetType();
-            object boxedTgt = null;
             if (ogt == null) {
                 log.Warning("Copy Object: Source object is null");
-                boxedTgt = Activator.CreateInstance(ogt);
                 return false;
             }
             if (tgt == null) {

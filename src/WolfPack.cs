@@ -215,7 +215,7 @@ namespace soldavex.ValheimMods
             Log = Logging.GetLogger(Logging.INFO, Mod);
             ServerConfiguration.Instance.Setup(Config, this);
 
-            debugLevel = new DelegatedConfigEntry<int>(new Action<object, EventArgs>(ChangeLog), false);
+            debugLevel = new DelegatedConfigEntry<int>(ChangeLog, false);
             debugLevel.ConfigEntry = Config.Bind("Utility", "LogLevel", Logging.INFO, new ConfigDescription(
             "Controls the level of information contained in the log", new AcceptableValueRange<int>(Logging.ERROR, Logging.TRACE)));
             Log.LogLevel = debugLevel.Value;
@@ -224,7 +224,7 @@ namespace soldavex.ValheimMods
             detectionRange.ConfigEntry = Config.Bind("General", "DetectionRange", 50, new ConfigDescription(
             "Tame creatures beyond this distance will not be affected. Min 1; Max 150", new AcceptableValueRange<int>(1, 150)));
 
-            trainableCreatures = new DelegatedConfigEntry<string>(new Action<object, EventArgs>(ChangeTrainables),true);
+            trainableCreatures = new DelegatedConfigEntry<string>(ChangeTrainables, true);
             trainableCreatures.ConfigEntry = Config.Bind("General", "TrainableCreatures", "wolf", 
                 "List of creatures that will be called to Follow or Stay, separated by commas, e.g., wolf,boar,lox. " +
                     "Accepts an asterisk (*) as the first and/or last character in a parital name to match every creature who's name starts* with, *ends with or *contains* that text.");
@@ -313,7 +313,7 @@ namespace soldavex.ValheimMods
                 {
                     try
                     {
-                        ZRoutedRpc.instance.Register<ZDOID, string>("WolfCall", new Action<long, ZDOID, string>(RPC_WolfCall));
+                        ZRoutedRpc.instance.Register<ZDOID, string>("WolfCall", RPC_WolfCall);
                         // Only the server records success; clients rely on the catch when they
                         // register again.
                         if (__instance.IsServer()) serverIsRegistered = true;
@@ -328,7 +328,6 @@ namespace soldavex.ValheimMods
 
         private static void KeypressEntryPoint()
         {
-            var player = Player.m_localPlayer;
             Log.Debug("KeypressEntryPoint");
         }
 
@@ -437,16 +436,15 @@ namespace soldavex.ValheimMods
                     {
                         try
                         {
-                            var player = __instance;
                             if (Log.LogLevel >= Logging.DEBUG)
                             {
                                 Log.Debug("Player_Update_Patch.Prefix");
-                                Log.Trace(String.Format("Keypress Player ID {0} Name {1} ZDOID {2}", player.GetPlayerID(), player.GetPlayerName(), player.GetZDOID()));
+                                Log.Trace(String.Format("Keypress Player ID {0} Name {1} ZDOID {2}", __instance.GetPlayerID(), __instance.GetPlayerName(), __instance.GetZDOID()));
                             }
                             // Uses the currently selected kind. In one-key mode the state is
                             // toggled after the call, so presses alternate follow, stay, follow.
                             Local_CommandWolves(__instance,  WolfPack.trainables[WolfPack.currentCreatureIndex], packFollow);
-                            player.Message(MessageHud.MessageType.Center, packFollow ? creatureMessage + " follow you" : creatureMessage + " stay", 0, null);
+                            __instance.Message(MessageHud.MessageType.Center, packFollow ? creatureMessage + " follow you" : creatureMessage + " stay", 0, null);
                         }
                         catch (Exception e)
                         {
@@ -505,7 +503,7 @@ namespace soldavex.ValheimMods
                                         break;
                                     case "usetwokeys":
                                         // Any value other than "true" sets the flag to false.
-                                        twoKeyAction.Value = configValue.Equals("true") ? true : false;
+                                        twoKeyAction.Value = configValue.Equals("true");
                                         break;
                                     case "detectionrange":
                                         if (Int32.TryParse(configValue, out int d))
@@ -516,18 +514,18 @@ namespace soldavex.ValheimMods
                                             minimumCreatureLevel.Value = Utils.Guardrails(l, 0, 2);
                                         break;
                                     case "usemousewheel":
-                                        useMouseWheel.Value = configValue.Equals("true") ? true : false;
+                                        useMouseWheel.Value = configValue.Equals("true");
                                         break;
                                     case "logcreaturenames":
-                                        logCreatures.Value = configValue.Equals("true") ? true : false;
+                                        logCreatures.Value = configValue.Equals("true");
                                         break;
                                     case "usesound":
-                                        useSound.Value = configValue.Equals("true") ? true : false;
+                                        useSound.Value = configValue.Equals("true");
                                         break;
                                     case "notifications":
                                         // Any value other than "topleft" falls back to Center, so
                                         // the key is always one that notifyLocation holds.
-                                        notifications.Value = (configValue.Equals("topleft") ? "TopLeft" : "Center");
+                                        notifications.Value = configValue.Equals("topleft") ? "TopLeft" : "Center";
                                         break;
                                     case "mousewheellatency":
                                         if (Int32.TryParse(configValue, out int s))
@@ -752,8 +750,7 @@ namespace soldavex.ValheimMods
             {
                 Logging.GetLogger().Debug("CallOfTheWild\n");
                 AudioClip w;
-                Vector3 soundRelativeNormal = sourcePoint - targetPoint;
-                soundRelativeNormal = soundRelativeNormal.normalized;
+                Vector3 soundRelativeNormal = (sourcePoint - targetPoint).normalized;
                 float dfs = Vector3.Distance(sourcePoint, targetPoint);
                 // The clip plays just off the listener toward the caller, scaled by distance: at
                 // 49 units the offset is (49 + 1) / 10 = 5 units. A local call has source equal to
@@ -773,11 +770,11 @@ namespace soldavex.ValheimMods
         public static string Pluralizer(string singular)
         {
             string plural = "";
-            if (singular.Equals("*") == true) return "Creatures";
+            if (singular.Equals("*")) return "Creatures";
             // A leading or trailing asterisk is dropped so "*boar*" reads as "Boars". A bare "*"
             // becomes "Creatures".
-            if (singular.EndsWith("*") == true && singular.Length > 1) singular = singular.Substring(0, singular.Length - 1);
-            if (singular.StartsWith("*") == true && singular.Length > 1) singular = singular.Substring(1, singular.Length - 1);
+            if (singular.EndsWith("*") && singular.Length > 1) singular = singular.Substring(0, singular.Length - 1);
+            if (singular.StartsWith("*") && singular.Length > 1) singular = singular.Substring(1, singular.Length - 1);
             switch (singular)
             {
                 case "wolf":
