@@ -160,17 +160,17 @@ namespace soldavex.ValheimMods
             var extensions = new List<String>() { "*.wav", "*.mp3", "*.wma" };
             audioClips.Clear();
 
-            foreach (var type in extensions)
+            foreach (var extension in extensions)
             {
                 // Only the plugin's own folder is searched, not subfolders.
-                fileArray = fileArray.AddRangeToArray(Directory.GetFiles(mod.DirectoryName, type, SearchOption.TopDirectoryOnly));
+                fileArray = fileArray.AddRangeToArray(Directory.GetFiles(mod.DirectoryName, extension, SearchOption.TopDirectoryOnly));
             }
             StartCoroutine(this.Co_LoadAudio(modFilePath, fileArray));
         }
 
         private IEnumerator Co_LoadAudio(String filePath, String[] audioFiles)
         {
-            WWW URL = null;
+            WWW request = null;
             for (int i = 0; i < audioFiles.Length; i++)
             {
                 string clipUri = new System.Uri(audioFiles[i]).AbsoluteUri;
@@ -180,20 +180,20 @@ namespace soldavex.ValheimMods
                 Log.Debug("Loading audio clip " + clipName);
                 try
                 {
-                    URL = new WWW(clipUri);
+                    request = new WWW(clipUri);
                 }
                 catch (Exception e)
                 {
                     Log.Warning("Can't find audio resource: " + e.Message);
                 }
-                // Waits for the load to finish. If the constructor threw, URL still holds the
+                // Waits for the load to finish. If the constructor threw, request still holds the
                 // previous file's request, or null for the first file.
-                yield return URL;
-                if (URL != null)
+                yield return request;
+                if (request != null)
                 {
                     try
                     {
-                        AudioClip anAudioClip = URL.GetAudioClip(true, false);
+                        AudioClip anAudioClip = request.GetAudioClip(true, false);
                         // Add throws on a duplicate name, which is caught and logged, so the first
                         // clip loaded under a name wins.
                         audioClips.Add(clipName.ToLower(), anAudioClip);
@@ -298,7 +298,7 @@ namespace soldavex.ValheimMods
         }
 
         [HarmonyPatch(typeof(ZNet), "OnNewConnection")]
-        class PatchOnNewConnection_Patch
+        class ZNet_OnNewConnection_Patch
         {
             static void Postfix(ZNetPeer peer, ZNet __instance)
             {
@@ -664,9 +664,9 @@ namespace soldavex.ValheimMods
                     Log.Warning("Can't get view for pet");
                     return;
                 }
-                ZDO zap = zNetView.GetZDO();
-                string followTarget = zap.GetString(followZDOstring, "");
-                Log.Debug(String.Format("Current player: {0} wolf owned by: {1} wolf following {2}", aPlayer.GetPlayerID(), zap.GetOwner(), followTarget));
+                ZDO zdo = zNetView.GetZDO();
+                string followTarget = zdo.GetString(followZDOstring, "");
+                Log.Debug(String.Format("Current player: {0} wolf owned by: {1} wolf following {2}", aPlayer.GetPlayerID(), zdo.GetOwner(), followTarget));
 
                 if (commandIsFollow)
                 {
@@ -749,18 +749,18 @@ namespace soldavex.ValheimMods
             if (WolfPack.useSound.Value)
             {
                 Logging.GetLogger().Debug("CallOfTheWild\n");
-                AudioClip w;
+                AudioClip clip;
                 Vector3 soundRelativeNormal = (sourcePoint - targetPoint).normalized;
-                float dfs = Vector3.Distance(sourcePoint, targetPoint);
+                float distanceFromSource = Vector3.Distance(sourcePoint, targetPoint);
                 // The clip plays just off the listener toward the caller, scaled by distance: at
                 // 49 units the offset is (49 + 1) / 10 = 5 units. A local call has source equal to
                 // target, so the direction is zero and the sound plays at the player.
-                float offsetValue = (dfs + 1) / 10;
+                float offsetValue = (distanceFromSource + 1) / 10;
                 // Clip names are stored lower-cased on load, so this lookup ignores case. An
                 // unknown or unloaded name plays nothing and reports nothing.
-                if (WolfPack.audioClips.TryGetValue(clipName.ToLower(), out w))
+                if (WolfPack.audioClips.TryGetValue(clipName.ToLower(), out clip))
                 {
-                    AudioSource.PlayClipAtPoint(w, targetPoint + soundRelativeNormal * offsetValue);
+                    AudioSource.PlayClipAtPoint(clip, targetPoint + soundRelativeNormal * offsetValue);
                 }
             }
         }
